@@ -1,0 +1,11 @@
+namespace GsaEditor.ViewModels;
+
+public class SearchResultViewModel
+{
+    public required string Alias { get; init; }
+    public required string Detail { get; init; }
+    /// <summary>
+    /// Rows whose Detail is empty or "(folder)" hide the detail column.
+    /// </summary>
+    public bool HasDetail => Detail is not ("" or "(folder)");
+}
