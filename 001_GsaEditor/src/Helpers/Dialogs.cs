@@ -19,7 +19,7 @@ public static class Dialogs
             Width = 400,
             Height = 140,
             WindowStartupLocation = parent != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            SystemDecorations = SystemDecorations.BorderOnly,
+            WindowDecorations = WindowDecorations.BorderOnly,
         };
         var stack = new StackPanel { Margin = new Avalonia.Thickness(16), Spacing = 12 };
         stack.Children.Add(new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
@@ -47,7 +47,7 @@ public static class Dialogs
             Width = 400,
             Height = 120,
             WindowStartupLocation = parent != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            SystemDecorations = SystemDecorations.BorderOnly,
+            WindowDecorations = WindowDecorations.BorderOnly,
         };
         var stack = new StackPanel { Margin = new Avalonia.Thickness(16), Spacing = 12 };
         stack.Children.Add(new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
@@ -68,7 +68,7 @@ public static class Dialogs
             Width = 400,
             Height = 130,
             WindowStartupLocation = parent != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            SystemDecorations = SystemDecorations.BorderOnly,
+            WindowDecorations = WindowDecorations.BorderOnly,
         };
         var stack = new StackPanel { Margin = new Avalonia.Thickness(16), Spacing = 8 };
         stack.Children.Add(new TextBlock { Text = prompt });

@@ -3,7 +3,7 @@ namespace GsaEditor.ViewModels;
 public class SearchResultViewModel
 {
     public required string Alias { get; init; }
-    public required string Detail { get; init; }
+    public string Detail { get; init; } = string.Empty;
     /// <summary>
     /// Rows whose Detail is empty or "(folder)" hide the detail column.
     /// </summary>
