@@ -17,7 +17,7 @@ public static class Dialogs
         {
             Title = title,
             Width = 400,
-            Height = 140,
+            SizeToContent = SizeToContent.Height,
             WindowStartupLocation = parent != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
             WindowDecorations = WindowDecorations.BorderOnly,
         };
@@ -45,7 +45,7 @@ public static class Dialogs
         {
             Title = title,
             Width = 400,
-            Height = 120,
+            SizeToContent = SizeToContent.Height,
             WindowStartupLocation = parent != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
             WindowDecorations = WindowDecorations.BorderOnly,
         };
@@ -66,7 +66,7 @@ public static class Dialogs
         {
             Title = title,
             Width = 400,
-            Height = 130,
+            SizeToContent = SizeToContent.Height,
             WindowStartupLocation = parent != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
             WindowDecorations = WindowDecorations.BorderOnly,
         };

@@ -638,10 +638,12 @@ public partial class MainWindowViewModel : ViewModelBase
     private void CancelEdit()
     {
         IsEditingText = false;
-        // Restore original text
+        // Restore original text; the change is raised even when PreviewText already holds it, so
+        // the view puts the entry's text back in the editor.
         if (SelectedNode?.Entry != null)
         {
             PreviewText = Encoding.UTF8.GetString(SelectedNode.Entry.GetDecompressedData());
+            OnPropertyChanged(nameof(PreviewText));
         }
     }
 
