@@ -1,13 +1,18 @@
 using System.IO.Compression;
 using System.Text;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using AvaloniaEdit;
 using GsaEditor.Core.IO;
 using GsaEditor.Core.Models;
+using GsaEditor.ViewModels;
+using GsaEditor.Views;
 using static GsaEditor.Tests.TestApp;
 
 namespace GsaEditor.Tests;
@@ -29,6 +34,17 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void Start_gives_the_desktop_lifetime_the_main_window_with_its_view_model()
+    {
+        var app = new App { ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime() };
+
+        app.OnFrameworkInitializationCompleted();
+
+        var window = Assert.IsType<MainWindow>(((IClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime).MainWindow);
+        Assert.IsType<MainWindowViewModel>(window.DataContext);
+    }
+
+    [AvaloniaFact]
     public async Task Open_archive_shows_folder_tree_status_and_title()
     {
         var path = MakeArchive();
@@ -40,7 +56,8 @@ public class MainWindowTests
         Assert.Equal(["config.xml", "readme.txt"], Node(vm, "data").Children.Select(n => n.Name));
         Assert.Equal("data/readme.txt", Node(vm, "data/readme.txt").Entry!.Alias);
         Assert.Equal((path, "5 entries", "GsaEditor - sample.gsa"), (vm.StatusArchivePath, vm.StatusEntryCount, vm.Title));
-        Assert.StartsWith("Total: 1", vm.StatusSizeInfo);
+        var entries = GsaReader.Read(path).Entries;
+        Assert.Equal($"Total: {entries.Sum(e => e.OriginalLength)} B / Compressed: {entries.Sum(e => e.CompressedLength)} B", vm.StatusSizeInfo);
         Assert.True(vm.HasArchive);
     }
 
@@ -63,17 +80,18 @@ public class MainWindowTests
     public async Task Preview_shows_text_in_the_editor_images_as_bitmaps_and_other_files_as_hex()
     {
         var (window, vm) = await OpenAsync(MakeArchive());
+        var tree = window.FindControl<TreeView>("ArchiveTree")!;
 
-        Select(vm, "data/config.xml");
+        tree.SelectedItem = Node(vm, "data/config.xml");
         Assert.True(vm.IsTextPreview);
         Assert.Equal("<config>\n  <speed>10</speed>\n</config>\n", window.GetEditorText());
 
-        Select(vm, "images/icon.png");
+        tree.SelectedItem = Node(vm, "images/icon.png");
         Assert.True(vm.IsImagePreview);
         Assert.Equal(2, vm.PreviewImage!.PixelSize.Width);
         Assert.Equal("", window.GetEditorText());
 
-        Select(vm, "bin/blob.dat");
+        tree.SelectedItem = Node(vm, "bin/blob.dat");
         Assert.True(vm.IsHexPreview);
         Assert.StartsWith("00000000  00 01 02 FF FE 41 42 43 ", vm.HexDumpText);
         Assert.EndsWith("  .....ABC" + Environment.NewLine, vm.HexDumpText);
@@ -100,22 +118,31 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task Inline_alias_and_compression_change_the_entry_and_mark_the_archive_dirty()
     {
-        var (_, vm) = await OpenAsync(MakeArchive());
+        var (window, vm) = await OpenAsync(MakeArchive());
         var entry = Select(vm, "data/config.xml");
         var text = Text(entry);
+        var controls = window.GetVisualDescendants().ToList();
+        var compressed = controls.OfType<CheckBox>().Single(c => (string?)c.Content == "Compressed");
+        void Click()
+        {
+            window.UpdateLayout();
+            var at = compressed.TranslatePoint(new Point(5, 5), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
 
-        vm.SelectedEntry!.Alias = "data/settings.xml";
+        controls.OfType<TextBox>().Single(t => t.PlaceholderText == "File path in archive").Text = "data/settings.xml";
         Assert.Equal("data/settings.xml", entry.Alias);
         Assert.True(vm.IsDirty);
         Assert.Equal("GsaEditor - sample.gsa *", vm.Title);
 
-        vm.SelectedEntry.IsCompressed = true;
+        Click();
         Assert.True(entry.IsCompressed);
         Assert.Equal(0x78, entry.RawData[0]);
         Assert.Equal(text, Text(entry));
-        Assert.Equal(entry.CompressedLength, vm.SelectedEntry.CompressedSize);
+        Assert.Equal(entry.CompressedLength, vm.SelectedEntry!.CompressedSize);
 
-        vm.SelectedEntry.IsCompressed = false;
+        Click();
         Assert.Equal((false, (uint)entry.RawData.Length), (entry.IsCompressed, entry.CompressedLength));
         Assert.Equal(text, Text(entry));
     }
@@ -191,6 +218,12 @@ public class MainWindowTests
         var other = MakeArchive(("extra.txt", [65], false));
 
         Picks.Enqueue(other);
+        vm.IsDirty = true;
+        window.KeyPressQwerty(PhysicalKey.O, RawInputModifiers.Control);
+        await AnswerAsync(window, Task.CompletedTask, "No");
+        await WaitFor(() => !vm.OpenArchiveCommand.IsRunning);
+        Assert.NotEqual(other, vm.ArchivePath);
+        vm.IsDirty = false;
         window.KeyPressQwerty(PhysicalKey.O, RawInputModifiers.Control);
         await WaitFor(() => vm.ArchivePath == other);
         Assert.Equal("6 entries", vm.StatusEntryCount);
@@ -226,6 +259,8 @@ public class MainWindowTests
         vm.IsDirty = true;
         vm.ExitCommand.Execute(null);
         await AnswerAsync(window, Task.CompletedTask, "No");
+        await Task.Delay(50);
+        Dispatcher.UIThread.RunJobs();
         Assert.False(closed);
         vm.ExitCommand.Execute(null);
         await AnswerAsync(window, Task.CompletedTask, "Yes");
@@ -278,6 +313,7 @@ public class MainWindowTests
         Picks.Enqueue(folder);
         await AnswerAsync(window, vm.ExtractFolderCommand.ExecuteAsync(null), "OK");
         Assert.Equal(["config.xml", "readme.txt"], Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).Order());
+        Assert.Equal("Hello world\nsecond line\n", File.ReadAllText(Path.Combine(folder, "readme.txt")));
     }
 
     [AvaloniaFact]
@@ -294,16 +330,18 @@ public class MainWindowTests
         Assert.Equal(11u, vm.SelectedEntry!.OriginalSize);
 
         Select(vm, "data/config.xml");
+        vm.IsDirty = false;
         vm.DeleteEntryCommand.Execute(null);
         Assert.Equal(["readme.txt"], Node(vm, "data").Children.Select(n => n.Name));
-        Assert.Equal(("4 entries", false), (vm.StatusEntryCount, vm.HasSelectedEntry));
+        Assert.Equal(("4 entries", false, true), (vm.StatusEntryCount, vm.HasSelectedEntry, vm.IsDirty));
 
         var main = Select(vm, "scripts/main.nut");
         await AnswerAsync(window, vm.RenameEntryCommand.ExecuteAsync(null), "Cancel", "scripts/ignored.nut");
         Assert.Equal("scripts/main.nut", main.Alias);
         Select(vm, "scripts/main.nut");
+        vm.IsDirty = false;
         await AnswerAsync(window, vm.RenameEntryCommand.ExecuteAsync(null), "OK", "boot/start.nut");
-        Assert.Equal("boot/start.nut", main.Alias);
+        Assert.Equal(("boot/start.nut", true), (main.Alias, vm.IsDirty));
         Assert.Same(main, Node(vm, "boot/start.nut").Entry);
         Assert.DoesNotContain(vm.TreeRoots, n => n.Name == "scripts");
     }
