@@ -6,11 +6,13 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit;
 using GsaEditor.Core.IO;
 using GsaEditor.Core.Models;
+using GsaEditor.Helpers;
 using GsaEditor.ViewModels;
 using GsaEditor.Views;
 using static GsaEditor.Tests.TestApp;
@@ -270,7 +272,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task Add_files_puts_them_into_the_selected_folder_compressed()
     {
-        var (_, vm) = await OpenAsync(MakeArchive());
+        var (window, vm) = await OpenAsync(MakeArchive());
         var folder = NewFolder();
         var notes = Path.Combine(folder, "notes.txt");
         var top = Path.Combine(folder, "top.bin");
@@ -288,6 +290,11 @@ public class MainWindowTests
         Assert.Equal(("new notes", true), (Text(added), added.IsCompressed));
         Assert.Equal([9, 9], Node(vm, "top.bin").Entry!.GetDecompressedData());
         Assert.Equal(("7 entries", true), (vm.StatusEntryCount, vm.IsDirty));
+
+        Picks.Enqueue(Path.Combine(folder, "gone.txt"));
+        var error = await AnswerAsync(window, vm.AddFilesCommand.ExecuteAsync(null), "OK");
+        Assert.Contains("Failed to add files", error);
+        Assert.Equal("7 entries", vm.StatusEntryCount);
     }
 
     [AvaloniaFact]
@@ -317,6 +324,48 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public async Task Extract_all_and_extract_folder_write_nothing_outside_the_chosen_folder()
+    {
+        var (window, vm) = await OpenAsync(MakeArchive(("data/../../escaped.txt", "out"u8.ToArray(), false)));
+        var outer = NewFolder();
+        var inner = Directory.CreateDirectory(Path.Combine(outer, "a", "inner")).FullName;
+
+        Picks.Enqueue(inner);
+        var report = await AnswerAsync(window, vm.ExtractAllCommand.ExecuteAsync(null), "OK");
+        Assert.Contains("outside the extraction folder", report);
+        vm.SelectedNode = Node(vm, "data");
+        Picks.Enqueue(inner);
+        report = await AnswerAsync(window, vm.ExtractFolderCommand.ExecuteAsync(null), "OK");
+        Assert.Contains("outside the extraction folder", report);
+
+        Assert.All(Directory.GetFiles(outer, "*", SearchOption.AllDirectories), f => Assert.StartsWith(inner, f));
+    }
+
+    [AvaloniaFact]
+    public async Task Dialogs_without_an_owner_show_on_their_own_and_return_the_answer()
+    {
+        var opened = new List<Window>();
+        using var handler = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => opened.Add(w));
+        void Click(string button)
+        {
+            Dispatcher.UIThread.RunJobs();
+            opened[^1].GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == button)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+
+        var confirm = Dialogs.ConfirmAsync(null, "Confirm", "Go on?");
+        Click("Yes");
+        Assert.True(await confirm);
+        var message = Dialogs.ShowMessageAsync(null, "Note", "Done.");
+        Click("OK");
+        await message;
+        var input = Dialogs.InputAsync(null, "Name", "New name:", "typed");
+        Click("OK");
+        Assert.Equal("typed", await input);
+        Assert.Equal(3, opened.Count);
+    }
+
+    [AvaloniaFact]
     public async Task Replace_delete_and_rename_change_the_selected_entry()
     {
         var (window, vm) = await OpenAsync(MakeArchive());
@@ -328,6 +377,10 @@ public class MainWindowTests
         await vm.ReplaceEntryCommand.ExecuteAsync(null);
         Assert.Equal(("replacement", true, "replacement"), (Text(readme), readme.IsCompressed, vm.PreviewText));
         Assert.Equal(11u, vm.SelectedEntry!.OriginalSize);
+        Picks.Enqueue(file + ".gone");
+        var error = await AnswerAsync(window, vm.ReplaceEntryCommand.ExecuteAsync(null), "OK");
+        Assert.Contains("Failed to replace entry", error);
+        Assert.Equal("replacement", Text(readme));
 
         Select(vm, "data/config.xml");
         vm.IsDirty = false;

@@ -33,9 +33,7 @@ public static class Dialogs
         btnPanel.Children.Add(noBtn);
         stack.Children.Add(btnPanel);
         dialog.Content = stack;
-        // The parent is forced non-null; ShowDialog needs an owner, so a null parent doesn't get
-        // the centred-on-screen fallback set above.
-        await dialog.ShowDialog(parent!);
+        await ShowAsync(dialog, parent);
         return result;
     }
 
@@ -57,7 +55,7 @@ public static class Dialogs
         btnPanel.Children.Add(okBtn);
         stack.Children.Add(btnPanel);
         dialog.Content = stack;
-        await dialog.ShowDialog(parent!);
+        await ShowAsync(dialog, parent);
     }
 
     public static async Task<string?> InputAsync(Window? parent, string title, string prompt, string defaultValue = "")
@@ -86,7 +84,20 @@ public static class Dialogs
         btnPanel.Children.Add(cancelBtn);
         stack.Children.Add(btnPanel);
         dialog.Content = stack;
-        await dialog.ShowDialog(parent!);
+        await ShowAsync(dialog, parent);
         return result;
+    }
+
+    /// <summary>
+    /// ShowDialog needs an owner, so without a parent the dialog is shown as a plain window,
+    /// centred on screen, and awaited until it closes.
+    /// </summary>
+    private static Task ShowAsync(Window dialog, Window? parent)
+    {
+        if (parent != null) return dialog.ShowDialog(parent);
+        var closed = new TaskCompletionSource();
+        dialog.Closed += (_, _) => closed.TrySetResult();
+        dialog.Show();
+        return closed.Task;
     }
 }

@@ -369,7 +369,17 @@ public partial class MainWindowViewModel : ViewModelBase
             var fileName = Path.GetFileName(filePath);
             var alias = prefix + fileName;
 
-            var data = await Task.Run(() => File.ReadAllBytes(filePath));
+            // A file that can't be read stops the loop; the files added before it are kept.
+            byte[] data;
+            try
+            {
+                data = await Task.Run(() => File.ReadAllBytes(filePath));
+            }
+            catch (Exception ex)
+            {
+                await Dialogs.ShowMessageAsync(_window, "Error", $"Failed to add files:\n{ex.Message}");
+                break;
+            }
 
             var entry = new GsaEntry
             {
@@ -404,7 +414,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 foreach (var entry in _archive.Entries)
                 {
-                    var outPath = Path.Combine(basePath, entry.Alias.Replace('/', Path.DirectorySeparatorChar));
+                    var outPath = ResolveExtractionPath(basePath, entry.Alias.Replace('/', Path.DirectorySeparatorChar));
                     var dir = Path.GetDirectoryName(outPath);
                     if (dir != null) Directory.CreateDirectory(dir);
                     var data = entry.GetDecompressedData();
@@ -419,6 +429,20 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             await Dialogs.ShowMessageAsync(_window, "Error", $"Extraction failed:\n{ex.Message}");
         }
+    }
+
+    /// <summary>
+    /// Resolves an entry's path under the extraction folder; a path that leads outside it, through
+    /// ".." segments or a rooted alias, throws an IOException.
+    /// </summary>
+    private static string ResolveExtractionPath(string basePath, string relativePath)
+    {
+        var root = Path.GetFullPath(basePath);
+        var full = Path.GetFullPath(Path.Combine(root, relativePath));
+        var rootWithSeparator = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        if (!full.StartsWith(rootWithSeparator, StringComparison.Ordinal))
+            throw new IOException($"Entry path '{relativePath}' resolves outside the extraction folder.");
+        return full;
     }
 
     [RelayCommand]
@@ -497,7 +521,16 @@ public partial class MainWindowViewModel : ViewModelBase
 
         if (files.Count == 0) return;
         var filePath = files[0].Path.LocalPath;
-        var data = await Task.Run(() => File.ReadAllBytes(filePath));
+        byte[] data;
+        try
+        {
+            data = await Task.Run(() => File.ReadAllBytes(filePath));
+        }
+        catch (Exception ex)
+        {
+            await Dialogs.ShowMessageAsync(_window, "Error", $"Failed to replace entry:\n{ex.Message}");
+            return;
+        }
 
         var entry = SelectedNode.Entry;
         entry.SetData(data, entry.IsCompressed);
@@ -581,7 +614,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 {
                     // Extract relative alias within the folder
                     var relative = entry.Alias.Substring(prefix.Length);
-                    var outPath = Path.Combine(basePath, relative.Replace('/', Path.DirectorySeparatorChar));
+                    var outPath = ResolveExtractionPath(basePath, relative.Replace('/', Path.DirectorySeparatorChar));
                     var dir = Path.GetDirectoryName(outPath);
                     if (dir != null) Directory.CreateDirectory(dir);
                     var data = entry.GetDecompressedData();
