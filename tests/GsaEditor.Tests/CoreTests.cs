@@ -59,6 +59,19 @@ public class CoreTests
     }
 
     [Fact]
+    public void Write_refuses_an_alias_the_reader_would_take_as_the_end_and_leaves_the_file_as_it_was()
+    {
+        var path = TempFile("a.gsa");
+        GsaWriter.Write(Archive(), path);
+        var archive = Archive();
+        archive.Entries.Insert(0, new GsaEntry());
+
+        Assert.Throws<InvalidDataException>(() => GsaWriter.Write(archive, path));
+
+        Assert.Equal(["a/packed.txt", "b/plain.bin"], GsaReader.Read(path).Entries.Select(e => e.Alias));
+    }
+
+    [Fact]
     public void Index_write_and_read_describe_each_entry_but_bootstrap()
     {
         var archive = Archive(GsaFormat.NARC, "a/packed.txt", "Bootstrap.TXT", "b/plain.bin");

@@ -86,10 +86,14 @@ namespace GsaEditor.Core.IO
             byte[] aliasBytes = reader.ReadBytes((int)aliasLen);
             string alias = Encoding.ASCII.GetString(aliasBytes);
 
+            if (stream.Length - stream.Position < 5)
+                return null;
             byte flags = reader.ReadByte();
             bool isCompressed = (flags & 0x01) != 0;
 
             uint originalLength = reader.ReadUInt32();
+            if (isCompressed && stream.Length - stream.Position < 4)
+                return null;
             // Uncompressed entries have no compressed-length field on disk; the two lengths are
             // taken as equal.
             uint compressedLength = isCompressed ? reader.ReadUInt32() : originalLength;

@@ -9,9 +9,11 @@ namespace GsaEditor.Core.IO
         private const uint MAGIC_NARC = 0x4E415243; // "NARC"
         private const uint MAGIC_NARD = 0x4E415244; // "NARD"
         private const uint TERMINATOR = 0xFFFFFFFF;
+        private const int MAX_ALIAS_LENGTH = 0x1FF;
 
         public static void Write(GsaArchive archive, string filePath)
         {
+            CheckAliases(archive);
             using (var fs = File.Create(filePath))
             {
                 Write(archive, fs);
@@ -20,6 +22,7 @@ namespace GsaEditor.Core.IO
 
         public static void Write(GsaArchive archive, Stream stream)
         {
+            CheckAliases(archive);
             using (var writer = new BinaryWriter(stream, Encoding.ASCII, leaveOpen: true))
             {
                 if (archive.Format == GsaFormat.NARC)
@@ -54,8 +57,7 @@ namespace GsaEditor.Core.IO
                 WritePadding(writer, archive.OffsetPadding);
 
             byte[] aliasBytes = Encoding.ASCII.GetBytes(entry.Alias);
-            // The length counts ASCII bytes; non-ASCII characters become '?' and the reader
-            // rejects lengths of 0 or above 511.
+            // The length counts ASCII bytes; non-ASCII characters become '?'.
             writer.Write((uint)aliasBytes.Length);
             writer.Write(aliasBytes);
 
@@ -77,6 +79,20 @@ namespace GsaEditor.Core.IO
             // itself.
             entry.DataOffset = writer.BaseStream.Position;
             writer.Write(entry.RawData);
+        }
+
+        /// <summary>
+        /// The reader takes an alias length of 0 or above 511 as the end of entries, which would drop
+        /// that entry and all after it; such an archive is refused before anything is written.
+        /// </summary>
+        private static void CheckAliases(GsaArchive archive)
+        {
+            foreach (var entry in archive.Entries)
+            {
+                int length = Encoding.ASCII.GetByteCount(entry.Alias);
+                if (length == 0 || length > MAX_ALIAS_LENGTH)
+                    throw new InvalidDataException($"Entry alias '{entry.Alias}' must be 1 to {MAX_ALIAS_LENGTH} bytes long.");
+            }
         }
 
         private static void WritePadding(BinaryWriter writer, int alignment)
