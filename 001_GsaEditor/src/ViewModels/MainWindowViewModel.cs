@@ -40,7 +40,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool IsHexPreview => PreviewMode == PreviewMode.HexDump;
     public bool HasPreview => PreviewMode != PreviewMode.None;
     /// <summary>
-    /// Reads IsDirty, so callers raise this property by hand after changing IsDirty or ArchivePath.
+    /// Reads IsDirty, which raises this property; callers raise it by hand after changing ArchivePath.
     /// </summary>
     public string StatusArchivePath => _archive != null
         ? $"{Path.GetFileName(ArchivePath)} ({(IsDirty ? "modified" : "unmodified")})"
@@ -61,7 +61,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void SetWindow(Avalonia.Controls.Window window) => _window = window;
 
     [ObservableProperty] private string? _archivePath;
-    [ObservableProperty] private bool _isDirty;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusArchivePath))] private bool _isDirty;
     [ObservableProperty] private bool _isLoading;
     [ObservableProperty] private EntryTreeNodeViewModel? _selectedNode;
     [ObservableProperty] private EntryViewModel? _selectedEntry;
@@ -91,16 +91,17 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The old archive is disposed before the new one is opened, so if opening fails _archive still
-    /// points at a disposed object and the error is only shown in a dialog.
+    /// The new archive is opened before the old one is disposed, so if opening fails the old archive
+    /// stays open and the error is shown in a dialog.
     /// </summary>
     private async Task LoadArchiveAsync(string path)
     {
         IsLoading = true;
         try
         {
+            var archive = new GsaArchive(path);
             _archive?.Dispose();
-            _archive = new GsaArchive(path);
+            _archive = archive;
             ArchivePath = path;
             IsDirty = false;
             RebuildTree();
@@ -228,6 +229,7 @@ public partial class MainWindowViewModel : ViewModelBase
             _archive.Entries.Add(entry);
             IsDirty = true;
             RebuildTree();
+            OnPropertyChanged(nameof(StatusEntryCount));
         }
         catch (Exception ex)
         {
@@ -250,16 +252,21 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             foreach (var entry in _archive!.Entries)
             {
-                // Each alias is resolved under the chosen folder, and an alias that leads outside
-                // it aborts the loop with an IOException; entries written before that stay on
-                // disk.
-                var fullPath = ResolveExtractionPath(dir, entry.Alias);
+                // An alias is only the entry's own name, so its parents' names are joined before it,
+                // as the search does. Each path is resolved under the chosen folder, and one that
+                // leads outside it aborts the loop with an IOException; entries written before that
+                // stay on disk.
+                var relativePath = entry.Alias;
+                for (var parent = entry.Parent; parent != null; parent = parent.Parent)
+                    relativePath = parent.Alias + "/" + relativePath;
+                var fullPath = ResolveExtractionPath(dir, relativePath);
                 if (entry.Type == EntryType.Folder)
                 {
                     Directory.CreateDirectory(fullPath);
                 }
                 else
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
                     File.WriteAllBytes(fullPath, entry.Data);
                 }
             }
@@ -303,6 +310,7 @@ public partial class MainWindowViewModel : ViewModelBase
             _archive!.Entries.Repack(dir);
             IsDirty = true;
             RebuildTree();
+            OnPropertyChanged(nameof(StatusEntryCount));
         }
         catch (Exception ex)
         {
@@ -386,6 +394,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             IsDirty = true;
             RebuildTree();
+            OnPropertyChanged(nameof(StatusEntryCount));
         }
     }
 
@@ -458,6 +467,7 @@ public partial class MainWindowViewModel : ViewModelBase
         node.Entry.Data = System.Text.Encoding.UTF8.GetBytes(unescaped);
         IsDirty = true;
         IsEditingText = false;
+        PreviewText = unescaped;
         PreviewMode = PreviewMode.Text;
     }
 
