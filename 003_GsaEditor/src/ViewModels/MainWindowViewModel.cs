@@ -31,6 +31,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool HasSelectedFolder => SelectedNode is { IsFolder: true };
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusArchivePath))]
     private string? _archivePath;
 
     [ObservableProperty]
@@ -110,6 +111,7 @@ public partial class MainWindowViewModel : ViewModelBase
         IsDirty = false;
         TreeRoots.Clear();
         ResetStatusBar();
+        OnPropertyChanged(nameof(HasArchive));
 
         try
         {
@@ -208,6 +210,7 @@ public partial class MainWindowViewModel : ViewModelBase
         IsDirty = false;
         TreeRoots.Clear();
         ResetStatusBar();
+        OnPropertyChanged(nameof(HasArchive));
     }
 
     [RelayCommand]
@@ -245,7 +248,18 @@ public partial class MainWindowViewModel : ViewModelBase
                 continue;
             }
 
-            var data = await File.ReadAllBytesAsync(path);
+            // A file that can't be read stops the loop; the files added before it are kept.
+            byte[] data;
+            try
+            {
+                data = await File.ReadAllBytesAsync(path);
+            }
+            catch (Exception ex)
+            {
+                await Dialogs.ShowMessageAsync(_window, "添加失败", ex.Message);
+                break;
+            }
+
             var entry = GsaEntry.Create(alias, data);
             _archive.Entries.Add(entry);
             existingAliases.Add(alias);
@@ -365,7 +379,17 @@ public partial class MainWindowViewModel : ViewModelBase
         var results = await dialog.ShowAsync(_window);
         if (results == null || results.Length != 1) return;
 
-        var data = await File.ReadAllBytesAsync(results[0]);
+        byte[] data;
+        try
+        {
+            data = await File.ReadAllBytesAsync(results[0]);
+        }
+        catch (Exception ex)
+        {
+            await Dialogs.ShowMessageAsync(_window, "替换失败", ex.Message);
+            return;
+        }
+
         var entry = SelectedEntry.Entry;
 
         // A compressed entry is recompressed in Fast mode and loses its recorded file type. An
@@ -442,7 +466,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (SelectedEntry == null || SelectedNode == null || _window == null) return;
 
         var input = await Dialogs.InputAsync(_window, "重命名条目", "输入新的条目路径：", SelectedEntry.Alias);
-        if (input == null) return;
+        if (string.IsNullOrEmpty(input)) return;
 
         var entry = SelectedEntry.Entry;
         // Any non-empty text becomes the new alias, slashes included, so a rename can move the
@@ -470,7 +494,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var dir = Path.GetDirectoryName(folder.Path.LocalPath);
         if (dir == null) return;
 
-        var prefix = SelectedNode.FullPath;
+        var prefix = SelectedNode.FullPath + "/";
         var matchedEntries = _archive!.Entries.Where(e => e.Alias.StartsWith(prefix, StringComparison.Ordinal)).ToList();
 
         foreach (var entry in matchedEntries)
@@ -639,7 +663,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (data[0] == 0xFF && data[1] == 0xD8)
             return true;
         // TGA
-        if (data[1] == 0x00 && data[2] == 0x10 || data[1] == 0x00 && data[2] == 0x11)
+        if (data[1] == 0x00 && data[2] == 10 || data[1] == 0x00 && data[2] == 11)
             return true;
 
         return false;
@@ -673,7 +697,7 @@ public partial class MainWindowViewModel : ViewModelBase
             case PreviewMode.Image:
                 try
                 {
-                    PreviewImage = TryLoadImage(SelectedEntry.Entry.DisplayData);
+                    PreviewImage = TryLoadImage(SelectedEntry.Entry.DisplayData) ?? throw new InvalidDataException();
                 }
                 catch
                 {
