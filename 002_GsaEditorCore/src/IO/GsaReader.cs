@@ -113,6 +113,8 @@ namespace GsaEditor.Core.IO
         /// </summary>
         public static GsaArchive Read(Stream stream)
         {
+            // Header offsets count from the archive's start, which is the stream's current position.
+            long start = stream.Position;
             var archive = new GsaArchive();
             var magicBytes = new byte[4];
             stream.Read(magicBytes, 0, 4);
@@ -137,7 +139,7 @@ namespace GsaEditor.Core.IO
             if (fileCount > (stream.Length - stream.Position) / 20)
                 throw new InvalidDataException("Entry count exceeds archive size: " + fileCount);
 
-            long currentNamesOffset = offsetToNames;
+            long currentNamesOffset = start + offsetToNames;
 
             for (int i = 0; i < fileCount; i++)
             {
@@ -175,8 +177,8 @@ namespace GsaEditor.Core.IO
                 stream.Position = pos;
 
                 // Read raw data
-                long dataPos = offsetToData + originalOffset;
-                entry.DataOffset = dataPos;
+                long dataPos = start + offsetToData + originalOffset;
+                entry.DataOffset = dataPos - start;
                 stream.Position = dataPos;
                 
                 uint readSize = entry.IsCompressed ? entry.CompressedLength : entry.OriginalLength;
