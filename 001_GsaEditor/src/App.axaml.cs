@@ -10,7 +10,7 @@ namespace GsaEditor;
 /// Application root; only the classic desktop lifetime gets a window, so other lifetimes start with
 /// no main window or view model.
 /// </summary>
-public class App : Avalonia.Application
+public class App : Application
 {
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 

@@ -13,7 +13,7 @@ public static class Dialogs
     {
         // BorderOnly removes the title bar and its close button, so only the buttons close the
         // dialog normally. Closing it any other way gives false.
-        var dialog = new Avalonia.Controls.Window
+        var dialog = new Window
         {
             Title = title,
             Width = 400,
@@ -39,7 +39,7 @@ public static class Dialogs
 
     public static async Task ShowMessageAsync(Window? parent, string title, string message)
     {
-        var dialog = new Avalonia.Controls.Window
+        var dialog = new Window
         {
             Title = title,
             Width = 400,
@@ -60,7 +60,7 @@ public static class Dialogs
 
     public static async Task<string?> InputAsync(Window? parent, string title, string prompt, string defaultValue = "")
     {
-        var dialog = new Avalonia.Controls.Window
+        var dialog = new Window
         {
             Title = title,
             Width = 400,

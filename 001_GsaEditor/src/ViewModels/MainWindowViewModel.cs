@@ -210,9 +210,9 @@ public partial class MainWindowViewModel : ViewModelBase
         if (path == null) return;
 
         // With a file or nothing selected, the new entry goes under directory 0.
-        var dirHelper = HasSelectedFolder ? SelectedEntry!.Entry : null;
+        var selectedFolder = HasSelectedFolder ? SelectedEntry!.Entry : null;
         var entries = _archive!.Entries;
-        var dirIndex = dirHelper?.Id ?? 0;
+        var dirIndex = selectedFolder?.Id ?? 0;
 
         try
         {
@@ -460,14 +460,14 @@ public partial class MainWindowViewModel : ViewModelBase
         var node = SelectedNode;
         if (node?.Entry == null || node.Entry.Type != EntryType.File) return;
 
-        var escaped = HexDumpText ?? "";
+        var editedText = HexDumpText ?? "";
         // All CR LF and CR line endings are turned into LF before encoding, so saving changes the
         // bytes of a file with Windows line endings even when its text is unchanged.
-        var unescaped = System.Text.RegularExpressions.Regex.Replace(escaped, @"\r\n|\r|\n", "\n");
-        node.Entry.Data = System.Text.Encoding.UTF8.GetBytes(unescaped);
+        var normalizedText = System.Text.RegularExpressions.Regex.Replace(editedText, @"\r\n|\r|\n", "\n");
+        node.Entry.Data = System.Text.Encoding.UTF8.GetBytes(normalizedText);
         IsDirty = true;
         IsEditingText = false;
-        PreviewText = unescaped;
+        PreviewText = normalizedText;
         PreviewMode = PreviewMode.Text;
     }
 

@@ -89,7 +89,7 @@ namespace GsaEditor.Core.IO
                     uint dataChunkSize = AlignUp(entry.IsCompressed ? entry.CompressedLength : entry.OriginalLength, (uint)offsetPad);
 
                     // Set in entry so index writer can use it
-                    entry.DataOffset = offsetToData + ms.Position - offsetToData; // absolute position in the file
+                    entry.DataOffset = ms.Position; // absolute position in the file
 
                     ms.Write(entry.RawData, 0, entry.RawData.Length);
                     // Pads each entry to its aligned chunk size; this uses the recorded lengths,

@@ -644,7 +644,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // Get text from the view's editor via the window
         string? editedText = null;
-        if (_window is GsaEditor.Views.MainWindow mainWindow)
+        if (_window is MainWindow mainWindow)
         {
             editedText = mainWindow.GetEditorText();
         }
@@ -727,7 +727,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Regex regex;
         try
         {
-            regex = new Regex(SearchQuery!, RegexOptions.None, TimeSpan.FromSeconds(5));
+            regex = new Regex(SearchQuery, RegexOptions.None, TimeSpan.FromSeconds(5));
         }
         catch (ArgumentException ex)
         {
@@ -805,7 +805,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var total = 0;
         foreach (var entry in _archive.Entries)
         {
-            if (!entry.Alias.Contains(query!, StringComparison.OrdinalIgnoreCase))
+            if (!entry.Alias.Contains(query, StringComparison.OrdinalIgnoreCase))
                 continue;
             total++;
             if (SearchResults.Count < MaxNameResults)

@@ -104,8 +104,7 @@ public partial class MainWindow : Window {
 		// Prevent recursive closing
 		if (_forceClose) return;
 
-		object currentContext = this.DataContext!;
-		if (currentContext is MainWindowViewModel vm && vm.IsDirty) {
+		if (DataContext is MainWindowViewModel vm && vm.IsDirty) {
 			// Cancel before the first await: the close proceeds once the handler yields, so
 			// setting it after the dialog would be too late.
 			e.Cancel = true;

@@ -50,7 +50,6 @@ namespace GsaEditor.Core.Compression
                 outputStream.WriteByte(0x78);
                 outputStream.WriteByte(0x9C);
 
-                uint checksum;
                 // The deflate stream must be disposed before the checksum is written so its final
                 // block is flushed ahead of the footer.
                 using (var deflateStream = new System.IO.Compression.DeflateStream(outputStream, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
@@ -59,7 +58,7 @@ namespace GsaEditor.Core.Compression
                 }
 
                 // Compute Adler-32 checksum of the original uncompressed data
-                checksum = ComputeAdler32(data);
+                uint checksum = ComputeAdler32(data);
 
                 // Write 4-byte Adler-32 checksum footer (big-endian)
                 outputStream.WriteByte((byte)(checksum >> 24));

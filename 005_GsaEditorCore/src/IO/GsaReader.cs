@@ -108,18 +108,18 @@ namespace GsaEditor.Core.IO
             if (stream.Length - stream.Position < lengthToRead)
                 return null;
 
-                // The cast to int assumes payloads under 2 GB.
-                byte[] payload = reader.ReadBytes((int)lengthToRead);
+            // The cast to int assumes payloads under 2 GB.
+            byte[] payload = reader.ReadBytes((int)lengthToRead);
 
-                return new GsaEntry
-                {
-                    Alias = alias,
-                    IsCompressed = isCompressed,
-                    OriginalLength = originalLength,
-                    CompressedLength = compressedLength,
-                    RawData = payload,
-                    DataOffset = dataOffset
-                };
+            return new GsaEntry
+            {
+                Alias = alias,
+                IsCompressed = isCompressed,
+                OriginalLength = originalLength,
+                CompressedLength = compressedLength,
+                RawData = payload,
+                DataOffset = dataOffset
+            };
         }
 
         private static void AlignStream(Stream stream, int alignment)
