@@ -21,8 +21,7 @@ public class App : Application
             // The view model is created before the window and given as its DataContext, since
             // MainWindow.OnLoaded looks for it there to hand itself back.
             var vm = new MainWindowViewModel();
-            var window = new MainWindow { DataContext = vm };
-            desktop.MainWindow = window;
+            desktop.MainWindow = new MainWindow { DataContext = vm };
         }
         base.OnFrameworkInitializationCompleted();
     }
